@@ -7,6 +7,8 @@ using UnityEngine.UI;
 using UnityEngine.XR;
 using Il2CppTMPro;
 
+[assembly: MelonInfo(typeof(UltimateTelekinesis.UltimateTelekinesisMod), "Ultimate Telekinesis", "1.0.0", null)]
+
 namespace UltimateTelekinesis
 {
     public sealed class UltimateTelekinesisMod : MelonMod
