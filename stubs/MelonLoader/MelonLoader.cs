@@ -16,13 +16,11 @@ namespace MelonLoader
             SystemType = type;
             Name = name;
             Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
-        public string Author { get; }
     }
 
     // The loader calls these: OnInitializeMelon once, OnUpdate each frame, OnFixedUpdate each physics step.

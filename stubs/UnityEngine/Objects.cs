@@ -26,9 +26,9 @@ namespace UnityEngine
             }
         }
 
-        // Enabled or not, on the active game objects.
+        // Enabled or not, on the live game objects.
         public static T[] FindObjectsOfType<T>() where T : Object =>
-            GameObject._scene.Where(o => o.activeInHierarchy).SelectMany(o => o._components.OfType<T>()).ToArray();
+            GameObject._scene.SelectMany(o => o._components.OfType<T>()).ToArray();
 
         private static bool IsNull(Object obj) => ReferenceEquals(obj, null) || obj._destroyed;
 
@@ -43,7 +43,6 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> _scene = new List<GameObject>();
         internal readonly List<Component> _components = new List<Component>();
-        private bool _activeSelf = true;
 
         public GameObject(string name)
         {
@@ -55,10 +54,7 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public Transform transform => (Transform)_components[0];
-        public bool activeSelf => _activeSelf;
-        public bool activeInHierarchy => !_destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        public void SetActive(bool value) => _activeSelf = value;
+        public bool activeInHierarchy => !_destroyed;
 
         public T GetComponent<T>() where T : Component => _components.OfType<T>().FirstOrDefault();
 
@@ -133,9 +129,9 @@ namespace UnityEngine
 
         public bool CompareTag(string tag) => gameObject.tag == tag;
 
-        // This object's components and its children's, down the hierarchy, on active objects.
+        // This object's components and its children's, down the hierarchy.
         public T[] GetComponentsInChildren<T>() where T : Component =>
-            Hierarchy(transform).Where(o => o.activeInHierarchy).SelectMany(o => o._components.OfType<T>()).ToArray();
+            Hierarchy(transform).SelectMany(o => o._components.OfType<T>()).ToArray();
 
         private static IEnumerable<GameObject> Hierarchy(Transform root) =>
             new[] { root.gameObject }.Concat(root._children.SelectMany(Hierarchy));

@@ -7,9 +7,6 @@ namespace UnityEngine.XR
 {
     public enum XRNode
     {
-        LeftEye,
-        RightEye,
-        CenterEye,
         Head,
         LeftHand,
         RightHand
