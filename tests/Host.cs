@@ -73,9 +73,9 @@ namespace UltimateTelekinesis.Tests
         }
 
         // A movable crate with a 0.3 m sphere collider; ahead of the hand by default.
-        public static Rigidbody Body(float z = 4f, string name = "Crate")
+        public static Rigidbody Body(float z = 4f)
         {
-            GameObject crate = new GameObject(name);
+            GameObject crate = new GameObject("Crate");
             crate.transform.localPosition = new Vector3(HandPosition.x, HandPosition.y, z);
             crate.AddComponent<SphereCollider>().radius = 0.3f;
             return crate.AddComponent<Rigidbody>();
@@ -108,8 +108,9 @@ namespace UltimateTelekinesis.Tests
         // Points the hand at the control labelled text (in the row of rowLabel, if given) and pulls the trigger.
         public void Click(string text, string rowLabel = null)
         {
+            TextMeshProUGUI row = rowLabel == null ? null : Label(rowLabel);
             TextMeshProUGUI label = UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().First(t =>
-                t.text == text && (rowLabel == null || t.transform.localPosition.y == Label(rowLabel).transform.localPosition.y));
+                t.text == text && (row == null || t.transform.localPosition.y == row.transform.localPosition.y));
             AimAt(label.transform.position);
             Press(CommonUsages.triggerButton);
         }
