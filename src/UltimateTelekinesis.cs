@@ -157,7 +157,7 @@ namespace UltimateTelekinesis
             ReplaceLegacyDefault(_throwSpeedPreference, 12f, DefaultThrowSpeed);
             ReplaceLegacyDefault(_castRadiusPreference, 0.08f, DefaultCastRadius);
             ReplaceLegacyDefault(_triggerThresholdPreference, 0.75f, DefaultTriggerThreshold);
-            ReplaceLegacyDefault(_gripThresholdPreference, 0.75f, 0.50f);
+            ReplaceLegacyDefault(_gripThresholdPreference, 0.75f, DefaultGripThreshold);
 
             _settingsVersionPreference.Value = 1;
             MelonPreferences.Save();
