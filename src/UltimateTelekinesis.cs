@@ -853,7 +853,7 @@ namespace UltimateTelekinesis
 
             // Menu controller can be different from grab hand.
             XRNode menuNode = _menuLeftHandPreference.Value ? XRNode.LeftHand : XRNode.RightHand;
-            if (!_menuController.isValid || _menuController.characteristics == 0)
+            if (!_menuController.isValid || _menuController.characteristics == InputDeviceCharacteristics.None)
             {
                 _menuController = InputDevices.GetDeviceAtXRNode(menuNode);
             }
