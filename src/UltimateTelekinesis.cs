@@ -932,7 +932,7 @@ namespace UltimateTelekinesis
                                     rayDirection,
                                     out RaycastHit hit,
                                     _maxRangePreference.Value,
-                                    ~4,
+                                    Physics.DefaultRaycastLayers,
                                     QueryTriggerInteraction.Ignore))
             {
                 _lastAction = "No collider in range";

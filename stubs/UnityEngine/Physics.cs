@@ -76,6 +76,9 @@ namespace UnityEngine
 
     public static class Physics
     {
+        // Every layer but Ignore Raycast (layer 2).
+        public const int DefaultRaycastLayers = ~(1 << 2);
+
         private static readonly HashSet<(Collider, Collider)> _ignored = new HashSet<(Collider, Collider)>();
 
         // The nearest enabled collider on the mask's layers that the swept sphere meets within maxDistance.
