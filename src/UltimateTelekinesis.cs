@@ -1069,8 +1069,7 @@ namespace UltimateTelekinesis
             }
 
             _poseLostSince = -1f;
-            Vector3 handPosition = rayOrigin;
-            Vector3 holdPoint = handPosition + (rayRotation * Vector3.forward * _holdDistancePreference.Value);
+            Vector3 holdPoint = rayOrigin + (rayRotation * Vector3.forward * _holdDistancePreference.Value);
             Vector3 objectGrabPoint = _heldBody.transform.TransformPoint(_localGrabPoint);
             Vector3 toHold = holdPoint - objectGrabPoint;
 
